@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+namespace PELDEBEX.ServerCluster.Email.Capture
+{
+    public interface ISessionDao
+    {
+        IList<Guid> LoadAllOnlineUsers();
+    }
+
+    /// <summary>
+    /// Callback reporting whether something is available; no caller appears here.
+    /// </summary>
+    public delegate bool IsAvailable();
+}
