@@ -276,10 +276,10 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 string folderName;
                 foreach (Account account in emailAccounts)
                 {
-                    // Only POP, NoSync and IMAP accounts are captured.
-                    if (account.Type != AccountType.POP
+                    // Only Pop3, NoSync and Imap accounts are captured.
+                    if (account.Type != AccountType.Pop3
                         && account.Type != AccountType.NoSync
-                        && account.Type != AccountType.IMAP)
+                        && account.Type != AccountType.Imap)
                     {
                         continue;
                     }

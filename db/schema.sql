@@ -1,0 +1,13 @@
+-- Enums (accounts.type, accounts.protocol) are stored by name; a user-less account has
+-- user_id 00000000-0000-0000-0000-000000000000.
+create table users (id uuid primary key, is_active boolean not null default true);
+create table sessions (id uuid primary key default gen_random_uuid(), user_id uuid not null);
+create table accounts (id uuid primary key, user_id uuid not null, type text, email_address text, protocol text,
+    download_email boolean, download_email_from_client boolean, is_removed boolean);
+create table account_sync_folders (account_id uuid references accounts on delete cascade, path text);
+create table email_capture_folders (id uuid primary key, email_address text, folder_name text, unique (email_address, folder_name));
+create table email_captures (id uuid primary key, email_capture_folder_id uuid references email_capture_folders, uid text,
+    is_removed boolean, last_sync_time timestamp);
+create table local_app_settings (download_email_from_server boolean, max_inbox_email_capture_worker int,
+    max_other_email_capture_worker int);
+insert into local_app_settings values (true, 2, 2);
