@@ -11,3 +11,16 @@ create table email_captures (id uuid primary key, email_capture_folder_id uuid r
 create table local_app_settings (download_email_from_server boolean, max_inbox_email_capture_worker int,
     max_other_email_capture_worker int);
 insert into local_app_settings values (true, 2, 2);
+
+-- Accounts and sessions are written by other programs; these notices tell the service.
+create function notify_change() returns trigger language plpgsql as $$
+begin
+    perform pg_notify(tg_argv[0], '');
+    return null;
+end $$;
+create trigger accounts_changed after insert or update or delete on accounts
+    for each statement execute function notify_change('accounts');
+create trigger account_sync_folders_changed after insert or update or delete on account_sync_folders
+    for each statement execute function notify_change('accounts');
+create trigger sessions_changed after insert or update or delete on sessions
+    for each statement execute function notify_change('sessions');

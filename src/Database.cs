@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using log4net;
 using Npgsql;
 using PELDEBEX.ServerCluster.Email.Capture;
 using PELDEBEX.ServerCluster.Entity;
@@ -22,6 +25,7 @@ namespace PELDEBEX.ServerCluster.Database
     /// </summary>
     public class Access : IDisposable
     {
+        private static readonly ILog m_logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private readonly NpgsqlConnection m_connection;
 
         private Access(string name)
@@ -74,6 +78,34 @@ namespace PELDEBEX.ServerCluster.Database
             return command;
         }
 
+        /// <summary>
+        /// Calls back on each notice on the channel, from a background thread with its own
+        /// connection; an error is logged and ends this listener only.
+        /// </summary>
+        public static void Listen(string channel, Action callback)
+        {
+            var thread = new Thread(() =>
+                {
+                    try
+                    {
+                        using (var access = new Access("Listen " + channel))
+                        {
+                            access.m_connection.Notification += (sender, e) => callback();
+                            access.Execute("listen " + channel);
+                            while (true)
+                            {
+                                access.m_connection.Wait();
+                            }
+                        }
+                    }
+                    catch (Exception exp)
+                    {
+                        m_logger.Error("Error on listen to " + channel, exp);
+                    }
+                }) { Name = "Listen " + channel, IsBackground = true };
+            thread.Start();
+        }
+
         public void Dispose()
         {
             m_connection.Dispose();
@@ -93,6 +125,15 @@ namespace PELDEBEX.ServerCluster.Database
 
     public class AccountDao : IAccountDao
     {
+        /// <summary>
+        /// Raises Changed on each notice on 'accounts', sent when accounts or their sync folders
+        /// are written.
+        /// </summary>
+        public AccountDao()
+        {
+            Access.Listen("accounts", () => Changed?.Invoke(this, EventArgs.Empty));
+        }
+
         #region IAccountDao Members
 
         /// <summary>

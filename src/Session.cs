@@ -7,6 +7,14 @@ namespace PELDEBEX.ServerCluster.Session
 {
     public static class SessionOps
     {
+        /// <summary>
+        /// Listens on 'sessions' from the first time the type is used.
+        /// </summary>
+        static SessionOps()
+        {
+            Access.Listen("sessions", () => Changed?.Invoke(null, EventArgs.Empty));
+        }
+
         public static event EventHandler Changed;
 
         /// <summary>

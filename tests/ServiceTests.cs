@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using PELDEBEX.ServerCluster.Database;
 using PELDEBEX.ServerCluster.Server.Config;
 using Xunit;
@@ -35,6 +36,21 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
             Insert(NewAccount(Guid.Empty, AccountType.Imap));
 
             Assert.Equal(google.Id, new AccountService(new AccountDao()).LoadAllGoogleSyncAccount().Single().Id);
+        }
+
+        [Fact]
+        public void BufferedEventOnSessionAndAccountChanges()
+        {
+            Account account = Insert(NewAccount(Guid.Empty, AccountType.Imap));
+            var accountService = new AccountService(new AccountDao());
+            var raised = new AutoResetEvent(false);
+            accountService.BufferedEvent += (sender, e) => raised.Set();
+            Thread.Sleep(1000);
+
+            Execute("insert into sessions (user_id) values (@p0)", Guid.NewGuid());
+            Assert.True(raised.WaitOne(5000));
+            Execute("update accounts set is_removed = true where id = @p0", account.Id);
+            Assert.True(raised.WaitOne(5000));
         }
     }
 
