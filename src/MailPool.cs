@@ -331,12 +331,15 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                 emailCaptureFolder = new EmailCaptureFolder {EmailAddress = account.EmailAddress, FolderName = folderName};
                 emailCaptureFolder = m_emailCaptureFolderDao.Save(emailCaptureFolder);
             }
-            // A new AccountLong starts with a cleared CheckOutUserId, so a refresh drops which
-            // user held a folder while m_checkOutList still marks it taken.
+            // A refresh carries over which user holds the folder, so the server can still reclaim
+            // it from a user who goes offline.
             var emailAccount = new AccountLong(emailCaptureFolder.Id, account, folderName);
 
             if (m_emailAccountTable.ContainsKey(emailCaptureFolder.Id))
+            {
+                emailAccount.CheckOutUserId = m_emailAccountTable[emailCaptureFolder.Id].CheckOutUserId;
                 m_emailAccountTable[emailCaptureFolder.Id] = emailAccount;
+            }
             else
                 m_emailAccountTable.Add(emailCaptureFolder.Id, emailAccount);
 

@@ -49,6 +49,9 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
             Assert.Empty(m_mailPool.CheckOut());
 
             Execute("update local_app_settings set download_email_from_server = true; insert into sessions (user_id) values (@p0)", onlineUserId);
+            m_mailPool.CheckOut(offline.UserId, false);
+            m_mailPool.UpdateEmailAccount(new[] { online, offline });
+            Assert.True(m_mailPool.CheckOutByClient(offline.EmailAddress, null));
             Assert.Equal(offline.EmailAddress, m_mailPool.CheckOut().Single().Account.EmailAddress);
             Assert.False(m_mailPool.CheckOutByClient(offline.EmailAddress, null));
             m_mailPool.CheckOut(onlineUserId, false);
