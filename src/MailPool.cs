@@ -365,7 +365,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
                         m_onlineUsers.Clear();
                         foreach (Guid onlineUser in onlineUsers)
                         {
-                            m_onlineUsers.Add(onlineUser, true);
+                            m_onlineUsers[onlineUser] = true;
                         }
                         m_lastCheck = DateTime.UtcNow;
                     }

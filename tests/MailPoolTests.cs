@@ -48,7 +48,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture.Tests
             m_mailPool.UpdateEmailAccount(new[] { online, offline });
             Assert.Empty(m_mailPool.CheckOut());
 
-            Execute("update local_app_settings set download_email_from_server = true; insert into sessions (user_id) values (@p0)", onlineUserId);
+            Execute("update local_app_settings set download_email_from_server = true; insert into sessions (user_id) values (@p0), (@p0)", onlineUserId);
             m_mailPool.CheckOut(offline.UserId, false);
             m_mailPool.UpdateEmailAccount(new[] { online, offline });
             Assert.True(m_mailPool.CheckOutByClient(offline.EmailAddress, null));
