@@ -54,7 +54,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
             // filtering runs.
             using (var access = Access.NewAccess(EAP7NV0gZT660trS1x.pcnx81Bm4j3fu0jMkp.uVuswSdLg(0)))
             {
-                IList<UserShort> userHeads = (UserOps.ReadAll(access, false));
+                IList<UserShort> userHeads = UserOps.ReadAll(access, false);
                 userIds = userHeads.Select(x => x.Id).ToList();
                 onlineUserIds = SessionOps.ReadAll(access).Select(x => x.UserId).ToList();                
             }
