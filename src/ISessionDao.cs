@@ -9,7 +9,7 @@ namespace PELDEBEX.ServerCluster.Email.Capture
     }
 
     /// <summary>
-    /// Callback reporting whether something is available; no caller appears here.
+    /// Callback reporting whether something is available.
     /// </summary>
     public delegate bool IsAvailable();
 }

@@ -10,12 +10,12 @@ using PELDEBEX.ServerCluster.Server.Config;
 namespace PELDEBEX.ServerCluster.Email.Capture
 {
     // Lóp nay nếu tạo nhiều thể hiện thì sẽ không thống nhất dữ liệu CheckOut, CheckIn
+    /// <summary>
+    /// Checked-out state lives in this instance's dictionaries, so every client and the server
+    /// must share one instance for CheckOut and CheckIn to agree.
+    /// </summary>
     public class MailPool : MarshalByRefObject, IMailPool, IMailPoolServer
     {
-        /// <summary>
-        /// Checked-out state lives in this instance's dictionaries, so every client and the server
-        /// must share one instance for CheckOut and CheckIn to agree.
-        /// </summary>
         private static readonly ILog m_logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         // Map của emailCaptureFolderId, can lock truoc khi dung
